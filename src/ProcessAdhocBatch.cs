@@ -278,9 +278,10 @@ namespace QuavoVel
         {
             this.succeeded = false;
             this.currentStatus = ProcessStatus.COMPLETED;
-            // Only a helper exit code of exactly 9000 counts as success; any other code leaves the
-            // run marked failed.
-            if ((sender as Process).ExitCode == (int) ReturnCode.REQUEST_COMPLETED)
+            // Only a helper exit code of 9000 counts as success; any other code leaves the run
+            // marked failed. Linux hands on only an exit code's low byte, so the low bytes are
+            // compared.
+            if (((sender as Process).ExitCode & 0xFF) == ((int) ReturnCode.REQUEST_COMPLETED & 0xFF))
             {
                 this.succeeded = true;
             }

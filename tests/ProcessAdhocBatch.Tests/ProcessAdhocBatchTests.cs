@@ -52,6 +52,38 @@ namespace QuavoVel.Tests
             Assert.Equal(code & 0xFF, exitCode);
         }
 
+        [Fact]
+        public void GroupJobsRunAndOnceOnlyJobsAreCleared()
+        {
+            this.Queue("once", "echo alpha", 1);
+            this.Queue("always", "echo beta", 0);
+            var (output, exitCode) = this.Run("adhoc", "adhoc.db", "NIGHTLY");
+            Assert.Contains("alpha", output);
+            Assert.Contains("beta", output);
+            Assert.Contains("Processing of Job Group NIGHTLY completed successfully", output);
+            Assert.Equal(9000 & 0xFF, exitCode);
+            Assert.Equal("always", this.Query("SELECT group_concat(JOB_NAME) FROM ADHOC_QUEUE_JOBS"));
+        }
+
+        [Fact]
+        public void FailedJobKeepsTheOnceOnlyJobs()
+        {
+            this.Queue("fails", "exit 3", 1);
+            var (output, exitCode) = this.Run("adhoc", "adhoc.db", "NIGHTLY");
+            Assert.Contains("One or more jobs within Job Group NIGHTLY failed", output);
+            Assert.Equal(9001 & 0xFF, exitCode);
+            Assert.Equal("fails", this.Query("SELECT group_concat(JOB_NAME) FROM ADHOC_QUEUE_JOBS"));
+        }
+
+        [Fact]
+        public void LimitReachesTheHelper()
+        {
+            this.Queue("first", "echo start >> log; sleep 1; echo end >> log", 0);
+            this.Queue("second", "echo start >> log; sleep 1; echo end >> log", 0);
+            this.Run("adhoc", "adhoc.db", "NIGHTLY", "1");
+            Assert.Equal(new[] { "start", "end", "start", "end" }, File.ReadAllLines(Path.Combine(this.folder, "log")));
+        }
+
         private (string, int) Run(params string[] args)
         {
             string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProcessAdhocBatch.exe");
@@ -66,6 +98,17 @@ namespace QuavoVel.Tests
                 process.WaitForExit();
                 return (output, process.ExitCode);
             }
+        }
+
+        private void Queue(string jobName, string commandLine, int onceOnly)
+        {
+            if (!File.Exists(Path.Combine(this.folder, "adhoc.db")))
+            {
+                this.Run("adhoc", "adhoc.db", "NONE");
+            }
+
+            this.Query("INSERT INTO ADHOC_BATCH_JOB VALUES (@p0, @p1)", jobName, commandLine);
+            this.Query("INSERT INTO ADHOC_QUEUE_JOBS VALUES ('NIGHTLY', @p0, @p1)", jobName, onceOnly);
         }
 
         private object Query(string sql, params object[] values)
