@@ -44,7 +44,7 @@ namespace QuavoVel
 
         private readonly string login = string.Empty;
 
-        private ProcessStatus currentStatus = ProcessStatus.NOT_STARTED;
+        private volatile ProcessStatus currentStatus = ProcessStatus.NOT_STARTED;
 
         static int Main(string[] args)
         {
@@ -277,14 +277,16 @@ namespace QuavoVel
         private void process_Exited(object sender, EventArgs e)
         {
             this.succeeded = false;
-            this.currentStatus = ProcessStatus.COMPLETED;
             // Only a helper exit code of 9000 counts as success; any other code leaves the run
             // marked failed. Linux hands on only an exit code's low byte, so the low bytes are
-            // compared.
+            // compared. The status is set last, so WaitForCompletion reads the result only once
+            // it is known.
             if (((sender as Process).ExitCode & 0xFF) == ((int) ReturnCode.REQUEST_COMPLETED & 0xFF))
             {
                 this.succeeded = true;
             }
+
+            this.currentStatus = ProcessStatus.COMPLETED;
         }
 
         private void process_OutputDataReceived(object sender, DataReceivedEventArgs e)
