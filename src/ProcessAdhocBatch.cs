@@ -293,7 +293,6 @@ namespace QuavoVel
         {
             if (!string.IsNullOrEmpty(e.Data))
             {
-                Process process = (Process) sender;
                 Console.WriteLine(e.Data);
             }
         }
