@@ -209,7 +209,7 @@ namespace QuavoVel
                 if (jobCount == 0)
                 {
                     Console.WriteLine("No Jobs were found for Job Group " + jobGroup);
-                    exitcode = 9000;
+                    exitcode = (int) ReturnCode.REQUEST_COMPLETED;
                 }
                 else
                 {
